@@ -341,4 +341,12 @@ namespace ShortcutsWin
         }
     }
 
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            Application.Run(new MainForm());
+        }
+    }
 }
