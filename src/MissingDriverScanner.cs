@@ -16,8 +16,10 @@ namespace ShortcutsWin
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT Name, PNPDeviceID, HardwareID, ConfigManagerErrorCode FROM Win32_PnPEntity WHERE ConfigManagerErrorCode != 0"))
+                using (var devices = searcher.Get())
                 {
-                    foreach (ManagementObject device in searcher.Get())
+                    foreach (ManagementObject device in devices)
+                    using (device)
                     {
                         var code = 0;
                         try
@@ -88,8 +90,10 @@ namespace ShortcutsWin
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT DeviceName, DriverProviderName, DriverVersion, InfName, Manufacturer FROM Win32_PnPSignedDriver"))
+                using (var drivers = searcher.Get())
                 {
-                    foreach (ManagementObject driver in searcher.Get())
+                    foreach (ManagementObject driver in drivers)
+                    using (driver)
                     {
                         results.Add(new InstalledDriverInfo
                         {

@@ -205,8 +205,10 @@ internal class MissingDriversForm : Form
         try
         {
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
+            using (ManagementObjectCollection items = searcher.Get())
             {
-                foreach (ManagementObject item in searcher.Get())
+                foreach (ManagementObject item in items)
+                using (item)
                 {
                     // Only the first Win32_ComputerSystem instance is read. Null properties become
                     // "".

@@ -92,7 +92,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly List<ManagementBaseObject> _objects;
 
@@ -104,6 +104,10 @@ namespace System.Management
         public ManagementObjectEnumerator GetEnumerator()
         {
             return new ManagementObjectEnumerator(_objects);
+        }
+
+        public void Dispose()
+        {
         }
 
         public class ManagementObjectEnumerator : IDisposable
@@ -133,7 +137,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         internal readonly Dictionary<string, object> Properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -147,6 +151,10 @@ namespace System.Management
                 object value;
                 return Properties.TryGetValue(propertyName, out value) ? value : null;
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 
